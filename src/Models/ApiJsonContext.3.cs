@@ -1,0 +1,46 @@
+namespace DrasaVex.Models;
+
+using System.Text.Json.Serialization;
+
+/// <summary>
+/// AOT 友好的 JSON 序列化上下文
+/// 所有需要 JSON 序列化/反序列化的类型都必须在此注册
+/// </summary>
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(LoginRequest))]
+[JsonSerializable(typeof(LoginResult))]
+[JsonSerializable(typeof(TunnelUser))]
+[JsonSerializable(typeof(TunnelToken))]
+[JsonSerializable(typeof(TunnelOrganization))]
+[JsonSerializable(typeof(TunnelNode))]
+[JsonSerializable(typeof(TunnelDirectRoute))]
+[JsonSerializable(typeof(TunnelNodeListResult))]
+[JsonSerializable(typeof(TunnelDevice))]
+[JsonSerializable(typeof(TunnelEdge))]
+[JsonSerializable(typeof(TunnelPeersResult))]
+[JsonSerializable(typeof(TunnelNetwork))]
+[JsonSerializable(typeof(RegisterRequest))]
+[JsonSerializable(typeof(RegisterResult))]
+[JsonSerializable(typeof(TunnelRenewRequest))]
+[JsonSerializable(typeof(TunnelRenewResult))]
+[JsonSerializable(typeof(List<TunnelDevice>))]
+[JsonSerializable(typeof(List<TunnelEdge>))]
+[JsonSerializable(typeof(List<string>))]
+[JsonSerializable(typeof(Dictionary<string, TunnelDirectRoute>))]
+[JsonSerializable(typeof(List<TunnelNode>))]
+[JsonSerializable(typeof(ApiResult<LoginResult>))]
+[JsonSerializable(typeof(ApiResult<TunnelToken>))]
+[JsonSerializable(typeof(ApiResult<TunnelNodeListResult>))]
+[JsonSerializable(typeof(ApiResult<TunnelNetwork>))]
+[JsonSerializable(typeof(ApiResult<TunnelRenewResult>))]
+[JsonSerializable(typeof(ApiResult<List<TunnelDevice>>))]
+[JsonSerializable(typeof(ApiResult<TunnelPeersResult>))]
+[JsonSerializable(typeof(ApiResult<RegisterResult>))]
+[JsonSerializable(typeof(ApiResult<List<string>>))]
+[JsonSerializable(typeof(ApiResult<TeamNavResult>))]
+[JsonSerializable(typeof(SsoAuthorizeRequest))]
+[JsonSerializable(typeof(SsoTokenRequest))]
+[JsonSerializable(typeof(ApiResult<SsoAuthorizeResult>))]
+internal partial class ApiJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace DrasaVex.Models;
+
+// Source-generated System.Text.Json metadata for every request and response shape the client sends
+// or reads; a type missing from this list has no generated metadata and cannot be serialized
+// through this context. Each closed ApiResult<T> needs its own entry, since generic wrappers are
+// generated per type argument. Property matching is case-insensitive, so server field casing need
+// not match the C# names.
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(LoginRequest))]
+[JsonSerializable(typeof(LoginResult))]
+[JsonSerializable(typeof(TunnelUser))]
+[JsonSerializable(typeof(TunnelToken))]
+[JsonSerializable(typeof(TunnelOrganization))]
+[JsonSerializable(typeof(TunnelNode))]
+[JsonSerializable(typeof(TunnelDirectRoute))]
+[JsonSerializable(typeof(TunnelNodeListResult))]
+[JsonSerializable(typeof(TunnelDevice))]
+[JsonSerializable(typeof(TunnelEdge))]
+[JsonSerializable(typeof(TunnelPeersResult))]
+[JsonSerializable(typeof(TunnelNetwork))]
+[JsonSerializable(typeof(RegisterRequest))]
+[JsonSerializable(typeof(RegisterResult))]
+[JsonSerializable(typeof(TunnelRenewRequest))]
+[JsonSerializable(typeof(TunnelRenewResult))]
+[JsonSerializable(typeof(List<TunnelDevice>))]
+[JsonSerializable(typeof(List<TunnelEdge>))]
+[JsonSerializable(typeof(List<string>))]
+[JsonSerializable(typeof(Dictionary<string, TunnelDirectRoute>))]
+[JsonSerializable(typeof(List<TunnelNode>))]
+[JsonSerializable(typeof(ApiResult<LoginResult>))]
+[JsonSerializable(typeof(ApiResult<TunnelToken>))]
+[JsonSerializable(typeof(ApiResult<TunnelNodeListResult>))]
+[JsonSerializable(typeof(ApiResult<TunnelNetwork>))]
+[JsonSerializable(typeof(ApiResult<TunnelRenewResult>))]
+[JsonSerializable(typeof(ApiResult<List<TunnelDevice>>))]
+[JsonSerializable(typeof(ApiResult<TunnelPeersResult>))]
+[JsonSerializable(typeof(ApiResult<RegisterResult>))]
+[JsonSerializable(typeof(ApiResult<List<string>>))]
+[JsonSerializable(typeof(ApiResult<TeamNavResult>))]
+[JsonSerializable(typeof(SsoAuthorizeRequest))]
+[JsonSerializable(typeof(SsoTokenRequest))]
+[JsonSerializable(typeof(ApiResult<SsoAuthorizeResult>))]
+internal partial class ApiJsonContext : JsonSerializerContext;

@@ -1,0 +1,45 @@
+using System.Text.Json.Serialization;
+
+namespace DrasaVex.Models;
+
+// Source-generated serialization metadata: a type reaches System.Text.Json through this context
+// only if it is listed here, so each new request, result or ApiResult<T> payload needs its own
+// attribute, including closed generic forms. Property names match case-insensitively, so
+// differently cased response keys still bind. The class stays partial because the generator
+// supplies its members.
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(LoginRequest))]
+[JsonSerializable(typeof(LoginResult))]
+[JsonSerializable(typeof(TunnelUser))]
+[JsonSerializable(typeof(TunnelToken))]
+[JsonSerializable(typeof(TunnelOrganization))]
+[JsonSerializable(typeof(TunnelNode))]
+[JsonSerializable(typeof(TunnelDirectRoute))]
+[JsonSerializable(typeof(TunnelNodeListResult))]
+[JsonSerializable(typeof(TunnelDevice))]
+[JsonSerializable(typeof(TunnelEdge))]
+[JsonSerializable(typeof(TunnelPeersResult))]
+[JsonSerializable(typeof(TunnelNetwork))]
+[JsonSerializable(typeof(RegisterRequest))]
+[JsonSerializable(typeof(RegisterResult))]
+[JsonSerializable(typeof(TunnelRenewRequest))]
+[JsonSerializable(typeof(TunnelRenewResult))]
+[JsonSerializable(typeof(List<TunnelDevice>))]
+[JsonSerializable(typeof(List<TunnelEdge>))]
+[JsonSerializable(typeof(List<string>))]
+[JsonSerializable(typeof(Dictionary<string, TunnelDirectRoute>))]
+[JsonSerializable(typeof(List<TunnelNode>))]
+[JsonSerializable(typeof(ApiResult<LoginResult>))]
+[JsonSerializable(typeof(ApiResult<TunnelToken>))]
+[JsonSerializable(typeof(ApiResult<TunnelNodeListResult>))]
+[JsonSerializable(typeof(ApiResult<TunnelNetwork>))]
+[JsonSerializable(typeof(ApiResult<TunnelRenewResult>))]
+[JsonSerializable(typeof(ApiResult<List<TunnelDevice>>))]
+[JsonSerializable(typeof(ApiResult<TunnelPeersResult>))]
+[JsonSerializable(typeof(ApiResult<RegisterResult>))]
+[JsonSerializable(typeof(ApiResult<List<string>>))]
+[JsonSerializable(typeof(ApiResult<TeamNavResult>))]
+[JsonSerializable(typeof(SsoAuthorizeRequest))]
+[JsonSerializable(typeof(SsoTokenRequest))]
+[JsonSerializable(typeof(ApiResult<SsoAuthorizeResult>))]
+internal partial class ApiJsonContext : JsonSerializerContext;

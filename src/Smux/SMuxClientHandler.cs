@@ -1,0 +1,53 @@
+using DotNetty.Transport.Channels;
+
+namespace DrasaVex.Smux;
+
+/// <summary>
+/// 绑定 DotNetty 管线与 SMux 会话生命周期。
+/// </summary>
+public sealed class SMuxClientHandler : SimpleChannelInboundHandler<SMuxFrame>
+{
+    private Action<SmuxSession>? onConnected;
+    private Action<SmuxSession>? onDisconnected;
+    private readonly SmuxSession session;
+
+    /// <summary>
+    /// 创建 DotNetty SMux 客户端处理器。
+    /// </summary>
+    /// <param name="onConnected">Channel 激活后的回调。</param>
+    /// <param name="onDisconnected">Channel 断开后的回调。</param>
+    public SMuxClientHandler(Action<SmuxSession> onConnected, Action<SmuxSession> onDisconnected)
+    {
+        this.onConnected = onConnected;
+        this.onDisconnected = onDisconnected;
+        session = new SmuxSession(isClient: true);
+    }
+
+    /// <summary>
+    /// 当前处理器关联的 SMux 会话。
+    /// </summary>
+    public SmuxSession Session => session;
+
+    /// <inheritdoc />
+    public override void ChannelActive(IChannelHandlerContext context)
+    {
+        session.Attach(context);
+        onConnected?.Invoke(session);
+        base.ChannelActive(context);
+    }
+
+    /// <inheritdoc />
+    protected override void ChannelRead0(IChannelHandlerContext ctx, SMuxFrame msg)
+    {
+        session.HandleFrame(msg);
+    }
+
+    /// <inheritdoc />
+    public override void ChannelInactive(IChannelHandlerContext context)
+    {
+        session.HandleSessionClosed();
+        session.Detach();
+        onDisconnected?.Invoke(session);
+        base.ChannelInactive(context);
+    }
+}
