@@ -75,6 +75,7 @@ public partial class App
             // Typed HttpClient：基址与 Timeout 由 ApiOptions 驱动。
             services.AddTransient<ApiRequestHeadersDelegatingHandler>();
             services.AddTransient<AuthorizationDelegatingHandler>();
+            services.AddTransient<HttpLoggingDelegatingHandler>();
             // Handlers run in registration order, so the authorization handler wraps the header
             // handler and sees the request first.
             services.AddHttpClient<UserService>((serviceProvider, client) =>
@@ -87,7 +88,8 @@ public partial class App
                     client.DefaultRequestHeaders.Accept.ParseAdd("application/json");
                 })
                 .AddHttpMessageHandler<AuthorizationDelegatingHandler>()
-                .AddHttpMessageHandler<ApiRequestHeadersDelegatingHandler>();
+                .AddHttpMessageHandler<ApiRequestHeadersDelegatingHandler>()
+                .AddHttpMessageHandler<HttpLoggingDelegatingHandler>();
 
             // Windows - 显式注册所有 Window
             services.AddTransient<LoginWindow>();

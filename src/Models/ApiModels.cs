@@ -5,20 +5,8 @@ namespace DrasaVex.Models;
 
 // ── Login ────────────────────────────────────────────────────
 
-public record LoginRequest(
-    [property: JsonPropertyName("identity")] string Identity,
-    [property: JsonPropertyName("password")] string Password
-);
-
-public class LoginResult
+public partial class LoginResult
 {
-    /// <summary>
-    /// This and the other null! members are not checked on read. If the response lacks the key,
-    /// they stay null despite the non-nullable type, so callers must not assume they are set.
-    /// </summary>
-    [JsonPropertyName("user")]
-    public TunnelUser User { get; set; } = null!;
-
     /// <summary>
     /// The token fields use camelCase keys, while the nested user object uses snake_case. Each key
     /// must match what the service sends, apart from case.
@@ -33,22 +21,10 @@ public class LoginResult
 /// <summary>
 /// Status is a plain int. Its meaning is set by the service and not interpreted in this file.
 /// </summary>
-public class TunnelUser
+public partial class TunnelUser
 {
-    [JsonPropertyName("id")]
-    public long Id { get; set; }
-
     [JsonPropertyName("nick_name")]
     public string? NickName { get; set; }
-
-    [JsonPropertyName("username")]
-    public string? Username { get; set; }
-
-    [JsonPropertyName("email")]
-    public string? Email { get; set; }
-
-    [JsonPropertyName("status")]
-    public int Status { get; set; }
 
     [JsonPropertyName("has_password")]
     public bool HasPassword { get; set; }
@@ -59,7 +35,7 @@ public class TunnelUser
 
 // ── Token ────────────────────────────────────────────────────
 
-public class TunnelToken
+public partial class TunnelToken
 {
     /// <summary>
     /// TunnelToken also has an Autologin property, declared last, with no JsonPropertyName. It is
@@ -119,7 +95,7 @@ public class TunnelToken
     public string? Autologin { get; set; }
 }
 
-public class TunnelOrganization
+public partial class TunnelOrganization
 {
     [JsonPropertyName("id")]
     public long Id { get; set; }
@@ -141,7 +117,7 @@ public class TunnelOrganization
 
 // ── Node ─────────────────────────────────────────────────────
 
-public class TunnelNode
+public partial class TunnelNode
 {
     [JsonPropertyName("id")]
     public long Id { get; set; }
@@ -210,7 +186,7 @@ public class TunnelNode
 /// <summary>
 /// One entry of TunnelNode.DirectRoutes.
 /// </summary>
-public class TunnelDirectRoute
+public partial class TunnelDirectRoute
 {
     [JsonPropertyName("host")]
     public string Host { get; set; } = null!;
@@ -223,7 +199,7 @@ public class TunnelDirectRoute
     public List<string> Ips { get; set; } = [];
 }
 
-public class TunnelNodeListResult
+public partial class TunnelNodeListResult
 {
     /// <summary>
     /// Nodes starts empty, so a response without "nodes" gives an empty list, not null.
@@ -240,7 +216,7 @@ public class TunnelNodeListResult
 
 // ── Network ──────────────────────────────────────────────────
 
-public class TunnelDevice
+public partial class TunnelDevice
 {
     /// <summary>
     /// The C# names in this class differ from the JSON keys. Mac reads "mac_addr", Ip reads
@@ -300,7 +276,7 @@ public class TunnelDevice
     public bool IsStaticIp { get; set; }
 }
 
-public class TunnelEdge
+public partial class TunnelEdge
 {
     [JsonPropertyName("id")]
     public long Id { get; set; }
@@ -343,7 +319,7 @@ public class TunnelPeersResult
     public long NetworkId { get; set; }
 }
 
-public class TunnelNetwork
+public partial class TunnelNetwork
 {
     [JsonPropertyName("cidrs")]
     public List<string> Cidrs { get; set; } = [];
@@ -360,23 +336,18 @@ public class TunnelNetwork
 
 // ── Register ──────────────────────────────────────────────────
 
-/// <summary>/dh_tunnel/add 请求体</summary>
-public record RegisterRequest(
-    [property: JsonPropertyName("mac")] string Mac,
-    [property: JsonPropertyName("uuid")] string Uuid,
-    [property: JsonPropertyName("pubkey")] string Pubkey,
-    [property: JsonPropertyName("ipaddr")] string Ipaddr,
-    [property: JsonPropertyName("port")] int Port,
-    [property: JsonPropertyName("physical_ip_addr")] string PhysicalIpAddr,
-    [property: JsonPropertyName("dev_type")] long DevType,
-    [property: JsonPropertyName("os_name")] string OsName,
-    [property: JsonPropertyName("client_name")] string ClientName,
-    [property: JsonPropertyName("os_version")] string OsVersion,
-    [property: JsonPropertyName("cipher")] string Cipher,
-    [property: JsonPropertyName("timestamp")] long Timestamp,
-    [property: JsonPropertyName("token")] string Token,
-    [property: JsonPropertyName("nodeid")] long? NodeId = null
-);
+/// <summary>/api/v1/user/signup 请求体</summary>
+public sealed class RegisterRequest
+{
+    [JsonPropertyName("username")]
+    public string UserName { get; set; } = null!;
+
+    [JsonPropertyName("email")]
+    public string Email { get; set; } = null!;
+
+    [JsonPropertyName("password")]
+    public string Password { get; set; } = null!;
+}
 
 /// <summary>/dh_tunnel/add 响应数据</summary>
 public class RegisterResult
@@ -390,11 +361,7 @@ public class RegisterResult
 
 // ── Renew ─────────────────────────────────────────────────────
 
-public record TunnelRenewRequest(
-    [property: JsonPropertyName("mac")] string Mac
-);
-
-public class TunnelRenewResult
+public partial class TunnelRenewResult
 {
     /// <summary>
     /// This is an int, so a TTL beyond int range would fail to read.
@@ -417,9 +384,9 @@ public record SsoAuthorizeRequest(
 
 /// <summary>桌面端 SSO Token 交换请求</summary>
 public record SsoTokenRequest(
-    [property: JsonPropertyName("bind")] string Bind,
-    [property: JsonPropertyName("code")] string Code,
-    [property: JsonPropertyName("codeVerifier")] string CodeVerifier
+    [property: JsonPropertyName("bind")] string? Bind = null,
+    [property: JsonPropertyName("code")] string Code = "",
+    [property: JsonPropertyName("codeVerifier")] string? CodeVerifier = null
 );
 
 /// <summary>桌面端 SSO 授权结果</summary>
@@ -446,42 +413,3 @@ public class SsoAuthorizeResult
     [JsonPropertyName("status")]
     public int Status { get; set; }
 }
-
-// ── 序列化上下文 ──────────────────────────────────────────────
-
-[JsonSerializable(typeof(LoginRequest))]
-[JsonSerializable(typeof(LoginResult))]
-[JsonSerializable(typeof(TunnelUser))]
-[JsonSerializable(typeof(TunnelToken))]
-[JsonSerializable(typeof(TunnelOrganization))]
-[JsonSerializable(typeof(TunnelNode))]
-[JsonSerializable(typeof(TunnelDirectRoute))]
-[JsonSerializable(typeof(TunnelNodeListResult))]
-[JsonSerializable(typeof(TunnelDevice))]
-[JsonSerializable(typeof(TunnelEdge))]
-[JsonSerializable(typeof(TunnelPeersResult))]
-[JsonSerializable(typeof(TunnelNetwork))]
-[JsonSerializable(typeof(RegisterRequest))]
-[JsonSerializable(typeof(RegisterResult))]
-[JsonSerializable(typeof(TunnelRenewRequest))]
-[JsonSerializable(typeof(TunnelRenewResult))]
-[JsonSerializable(typeof(List<TunnelDevice>))]
-[JsonSerializable(typeof(List<TunnelEdge>))]
-[JsonSerializable(typeof(List<string>))]
-[JsonSerializable(typeof(Dictionary<string, TunnelDirectRoute>))]
-[JsonSerializable(typeof(List<TunnelNode>))]
-[JsonSerializable(typeof(ApiResult<LoginResult>))]
-[JsonSerializable(typeof(ApiResult<TunnelToken>))]
-[JsonSerializable(typeof(ApiResult<TunnelNodeListResult>))]
-[JsonSerializable(typeof(ApiResult<TunnelNetwork>))]
-[JsonSerializable(typeof(ApiResult<TunnelRenewResult>))]
-[JsonSerializable(typeof(ApiResult<List<TunnelDevice>>))]
-[JsonSerializable(typeof(ApiResult<TunnelPeersResult>))]
-[JsonSerializable(typeof(ApiResult<RegisterResult>))]
-[JsonSerializable(typeof(ApiResult<List<string>>))]
-[JsonSerializable(typeof(ApiResult<TeamNavResult>))]
-[JsonSerializable(typeof(SsoAuthorizeRequest))]
-[JsonSerializable(typeof(SsoTokenRequest))]
-[JsonSerializable(typeof(ApiResult<SsoAuthorizeResult>))]
-[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
-internal partial class ApiJsonContext : JsonSerializerContext;

@@ -64,7 +64,7 @@ public sealed class LoginRequest
 /// <summary>
 /// 登录响应数据
 /// </summary>
-public sealed class LoginResult
+public sealed partial class LoginResult
 {
     [JsonPropertyName("user")]
     public TunnelUser? User { get; set; }

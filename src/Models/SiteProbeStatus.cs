@@ -8,5 +8,6 @@ public enum SiteProbeStatus
     Idle,
     Checking,
     Connected,
-    Failed
+    Failed,
+    Disconnected
 }

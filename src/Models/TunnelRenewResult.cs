@@ -5,7 +5,7 @@ namespace DrasaVex.Models;
 /// <summary>
 /// 隧道续期结果模型。
 /// </summary>
-public sealed class TunnelRenewResult {
+public sealed partial class TunnelRenewResult {
   /// <summary>
   /// 本次续期确认或分配的客户端 IP 地址。
   /// </summary>

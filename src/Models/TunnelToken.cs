@@ -6,7 +6,7 @@ namespace DrasaVex.Models;
 /// 隧道认证 Token 模型。
 /// 对应服务端隧道 Token 的反序列化结构。
 /// </summary>
-public sealed class TunnelToken {
+public sealed partial class TunnelToken {
   /// <summary>
   /// 应用 ID。
   /// </summary>

@@ -6,7 +6,7 @@ namespace DrasaVex.Models;
 /// 隧道用户模型。
 /// 对应当前 Token 对应用户在服务端数据库中的记录。
 /// </summary>
-public sealed class TunnelUser {
+public sealed partial class TunnelUser {
   /// <summary>
   /// 记录 ID。
   /// </summary>

@@ -13,7 +13,7 @@ public sealed class HttpLoggingDelegatingHandler : DelegatingHandler
     /// <summary>
     /// 日志中需脱敏的字段名（不区分大小写）。
     /// </summary>
-    private static readonly HashSet<string> SensitiveKeys = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> SensitiveKeys = new(StringComparer.OrdinalIgnoreCase)
     {
         "token",
         "refresh_token",

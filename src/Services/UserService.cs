@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using DrasaVex.Helpers;
 using DrasaVex.Models;
-using CryptoHives.Foundation.Security.Cryptography;
 using Microsoft.Extensions.Logging;
 
 namespace DrasaVex.Services;

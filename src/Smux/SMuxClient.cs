@@ -125,6 +125,15 @@ public sealed class SMuxClient : IAsyncDisposable, IDisposable
             return;
         }
 
+        await CloseConnectionAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Closes the session or, before one exists, the bare channel. Also used by DisposeAsync, which has
+    /// already marked the client disposed.
+    /// </summary>
+    private async Task CloseConnectionAsync()
+    {
         var currentSession = session;
         if (currentSession is not null)
         {
@@ -150,7 +159,7 @@ public sealed class SMuxClient : IAsyncDisposable, IDisposable
             return;
         }
 
-        await DisconnectAsync().ConfigureAwait(false);
+        await CloseConnectionAsync().ConfigureAwait(false);
         await SmuxEventLoopSupport.ShutdownGracefullyAsync(workerGroup).ConfigureAwait(false);
     }
 

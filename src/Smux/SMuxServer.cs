@@ -73,7 +73,7 @@ public sealed class SMuxServer : IAsyncDisposable, IDisposable
             return;
         }
 
-        await StopAsync().ConfigureAwait(false);
+        await CloseListenerAndSessionsAsync().ConfigureAwait(false);
         await SmuxEventLoopSupport.ShutdownGracefullyAsync(bossGroup).ConfigureAwait(false);
         await SmuxEventLoopSupport.ShutdownGracefullyAsync(workerGroup).ConfigureAwait(false);
     }
@@ -128,6 +128,14 @@ public sealed class SMuxServer : IAsyncDisposable, IDisposable
             return;
         }
 
+        await CloseListenerAndSessionsAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Also used by DisposeAsync, which has already marked the server disposed.
+    /// </summary>
+    private async Task CloseListenerAndSessionsAsync()
+    {
         var currentChannel = channel;
         channel = null;
         if (currentChannel is not null)

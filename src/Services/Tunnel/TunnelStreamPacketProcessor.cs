@@ -1,3 +1,4 @@
+using System.IO;
 using DrasaVex.Models;
 using Microsoft.Extensions.Logging;
 

@@ -53,6 +53,13 @@ public sealed partial class HomePageViewModel(
     private readonly ILogger<HomePageViewModel> _logger = logger;
     private long _lifetimeUploadBytes;
     private long _lifetimeDownloadBytes;
+    /// <summary>
+    /// 流量图保留的秒数。
+    /// </summary>
+    private const int SpeedHistoryLength = 60;
+    private readonly Queue<(double Upload, double Download)> _speedHistory = new();
+    private long _lastSampledUploadBytes = -1;
+    private long _lastSampledDownloadBytes;
     private DispatcherTimer? _samplingTimer;
     private DispatcherTimer? _noteRotationTimer;
     private static readonly TimeSpan MemberOnlineThreshold = TimeSpan.FromSeconds(180);
@@ -102,6 +109,12 @@ public sealed partial class HomePageViewModel(
 
     [ObservableProperty]
     public partial string DownloadTrafficText { get; set; } = "--";
+
+    /// <summary>
+    /// 最近 60 秒的上传 / 下载速率，供流量图绘制。
+    /// </summary>
+    [ObservableProperty]
+    public partial TrafficSpeedChartSnapshot? TrafficSpeedChart { get; set; }
 
     /// <summary>
     /// 网络控制区显示的错误提示信息。
@@ -456,7 +469,40 @@ public sealed partial class HomePageViewModel(
         }
 
         RefreshSessionDisplay();
+        RecordTrafficSpeed();
         RetryMembersIfNeeded();
+    }
+
+    /// <summary>
+    /// Called once per sampling tick: the growth of the cumulative counters since the last tick is
+    /// this second's speed.
+    /// </summary>
+    private void RecordTrafficSpeed()
+    {
+        if (_lastSampledUploadBytes >= 0)
+        {
+            _speedHistory.Enqueue((Math.Max(0, _lifetimeUploadBytes - _lastSampledUploadBytes),
+                Math.Max(0, _lifetimeDownloadBytes - _lastSampledDownloadBytes)));
+            while (_speedHistory.Count > SpeedHistoryLength)
+            {
+                _speedHistory.Dequeue();
+            }
+        }
+
+        _lastSampledUploadBytes = _lifetimeUploadBytes;
+        _lastSampledDownloadBytes = _lifetimeDownloadBytes;
+
+        var uploadSamples = _speedHistory.Select(sample => sample.Upload).ToArray();
+        var downloadSamples = _speedHistory.Select(sample => sample.Download).ToArray();
+        var maxSpeed = uploadSamples.Concat(downloadSamples).DefaultIfEmpty(0).Max();
+        TrafficSpeedChart = new TrafficSpeedChartSnapshot
+        {
+            SampleCount = uploadSamples.Length,
+            MaxBytesPerSecond = maxSpeed,
+            MaxSpeedLabel = FormatTrafficBytes((long)maxSpeed) + "/s",
+            UploadSamples = uploadSamples,
+            DownloadSamples = downloadSamples
+        };
     }
 
     /// <summary>

@@ -161,6 +161,7 @@ public sealed partial class LoginViewModel : ViewModel
     [RelayCommand]
     private Task SsoLoginAsync()
     {
+        Sso.PlatformMode = SsoPlatform;
         return Sso.StartAsync(Sso.Org);
     }
 
