@@ -1,3 +1,4 @@
+using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,17 +20,8 @@ public static class ServiceCollectionExtensions
         string @namespace,
         params Assembly[] assemblies)
     {
-        foreach (var type in assemblies.SelectMany(assembly => assembly.GetTypes()))
+        foreach (var type in assemblies.SelectMany(LoadableTypes).Where(type => IsTransientCandidate(type, @namespace)))
         {
-            if (!type.IsClass || type.IsAbstract || type.IsNested || type.IsGenericTypeDefinition ||
-                type.IsDefined(typeof(CompilerGeneratedAttribute), false) ||
-                type.Namespace is not { } typeNamespace ||
-                !(typeNamespace == @namespace || typeNamespace.StartsWith(@namespace + ".", StringComparison.Ordinal)) ||
-                !type.GetConstructors().Any(IsResolvable))
-            {
-                continue;
-            }
-
             services.AddTransient(type);
         }
 
@@ -37,8 +29,41 @@ public static class ServiceCollectionExtensions
     }
 
     /// <summary>
+    /// The types of the assembly that can be loaded here; one whose base assembly is missing is left out
+    /// rather than failing the whole scan.
+    /// </summary>
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException exception)
+        {
+            return exception.Types.OfType<Type>();
+        }
+    }
+
+    /// <summary>
     /// A constructor the container can call: its parameters are all services (no strings or value types).
     /// </summary>
     private static bool IsResolvable(ConstructorInfo constructor) =>
         constructor.GetParameters().All(parameter => !parameter.ParameterType.IsValueType && parameter.ParameterType != typeof(string));
+
+    private static bool IsTransientCandidate(Type type, string @namespace)
+    {
+        try
+        {
+            return type.IsClass && !type.IsAbstract && !type.IsNested && !type.IsGenericTypeDefinition &&
+                   !type.IsDefined(typeof(CompilerGeneratedAttribute), false) &&
+                   type.Namespace is { } typeNamespace &&
+                   (typeNamespace == @namespace || typeNamespace.StartsWith(@namespace + ".", StringComparison.Ordinal)) &&
+                   type.GetConstructors().Any(IsResolvable);
+        }
+        catch (FileNotFoundException)
+        {
+            // The type refers to an assembly this machine does not have (WPF off Windows).
+            return false;
+        }
+    }
 }

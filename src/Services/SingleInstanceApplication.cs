@@ -15,26 +15,24 @@ public sealed class SingleInstanceApplication : IDisposable
     /// </summary>
     private readonly string _name = $"DrasaVex.SingleInstance.{Environment.UserName}.{Process.GetCurrentProcess().SessionId}";
     private readonly CancellationTokenSource _stopListening = new();
-    private Mutex? _mutex;
-    private bool _ownsMutex;
+    private FileStream? _lock;
 
     /// <summary>
-    /// Takes the per-session lock; false when another instance holds it.
+    /// Takes the per-session lock, an exclusively opened file in the user's temp folder; false when
+    /// another instance holds it. Unlike a mutex, the lock does not belong to the thread that took it.
     /// </summary>
     public bool TryAcquire()
     {
-        _mutex ??= new Mutex(false, $@"Local\{_name}");
         try
         {
-            _ownsMutex = _mutex.WaitOne(0);
+            _lock ??= new FileStream(Path.Combine(Path.GetTempPath(), _name + ".lock"), FileMode.OpenOrCreate,
+                FileAccess.ReadWrite, System.IO.FileShare.None, 1, FileOptions.DeleteOnClose);
+            return true;
         }
-        catch (AbandonedMutexException)
+        catch (IOException)
         {
-            // The previous owner crashed; the lock is ours now.
-            _ownsMutex = true;
+            return false;
         }
-
-        return _ownsMutex;
     }
 
     /// <summary>
@@ -100,14 +98,8 @@ public sealed class SingleInstanceApplication : IDisposable
     /// </summary>
     public void Dispose()
     {
-        if (_ownsMutex)
-        {
-            _mutex?.ReleaseMutex();
-            _ownsMutex = false;
-        }
-
-        _mutex?.Dispose();
-        _mutex = null;
+        _lock?.Dispose();
+        _lock = null;
         _stopListening.Cancel();
     }
 }
