@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Web;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -163,6 +164,16 @@ public sealed partial class SsoService : ObservableObject
         ErrorMessage = null;
         SettingsHelper.Current.LoginMode = 1;
         _logger.LogInformation("企业登录成功");
+        EnterMainWindow();
+    }
+
+    /// <summary>
+    /// The same steps as after a password login. Kept apart so that the windows are only loaded when
+    /// this runs.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void EnterMainWindow()
+    {
         _windowsProviderService.Show<MainWindow>();
         _windowsProviderService.Close<LoginWindow>();
         _tunnelAutoConnectService.Start();

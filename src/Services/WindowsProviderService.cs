@@ -6,26 +6,28 @@ namespace DrasaVex.Services;
 
 /// <summary>
 /// 从容器创建并显示窗口。调用可来自任意线程，窗口总在界面线程上创建。
+/// The type parameters name windows; they are constrained to classes only, so that this service can be
+/// loaded where WPF is not installed.
 /// </summary>
 public class WindowsProviderService(IServiceProvider serviceProvider)
 {
-    public void Show<T>() where T : Window => Show<T>(_ => { });
+    public void Show<T>() where T : class => Show<T>(_ => { });
 
     /// <summary>
     /// Lets the caller set up the window before it is shown.
     /// </summary>
-    public void Show<T>(Action<T> configure) where T : Window => OnUiThread(() =>
+    public void Show<T>(Action<T> configure) where T : class => OnUiThread(() =>
     {
         var window = serviceProvider.GetRequiredService<T>();
         configure(window);
-        window.Show();
+        ((Window)(object)window).Show();
     });
 
     /// <summary>
     /// Closes every open window of type <typeparamref name="T"/>, telling it first that the close is
     /// deliberate (MainWindow would otherwise hide to the tray, LoginWindow would end the app).
     /// </summary>
-    public void Close<T>() where T : Window => OnUiThread(() =>
+    public void Close<T>() where T : class => OnUiThread(() =>
     {
         foreach (var window in Application.Current.Windows.OfType<T>().ToList())
         {
@@ -39,7 +41,7 @@ public class WindowsProviderService(IServiceProvider serviceProvider)
                     break;
             }
 
-            window.Close();
+            ((Window)(object)window).Close();
         }
     });
 

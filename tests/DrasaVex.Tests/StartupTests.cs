@@ -19,9 +19,8 @@ public class StartupTests
         services.AddTransientFromNamespace("DrasaVex.ViewModels", typeof(HomePageViewModel).Assembly);
 
         var registered = services.Select(descriptor => descriptor.ServiceType).ToList();
-        // View models that take window services can only be inspected where WPF is installed.
+        Assert.Contains(typeof(HomePageViewModel), registered);
         Assert.Contains(typeof(SettingsViewModel), registered);
-        Assert.Contains(typeof(TeamNavPageViewModel), registered);
         Assert.DoesNotContain(typeof(ViewModel), registered);
         Assert.DoesNotContain(typeof(NetworkDiagnosisStepItemViewModel), registered);
         Assert.All(services, descriptor => Assert.Equal(ServiceLifetime.Transient, descriptor.Lifetime));
