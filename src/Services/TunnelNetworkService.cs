@@ -148,7 +148,7 @@ public sealed class TunnelNetworkService : ITunnelNetworkService
             _ = Task.Run(() => RenewLoopAsync(network, runToken), CancellationToken.None);
 
             _logger.LogInformation("组网已连接，节点 {Node}，地址 {Ip}", node.Name, network.Ip);
-            _trayNotificationService.Show("组网已连接", $"组网地址 {network.Ip}");
+            Notify("组网已连接", $"组网地址 {network.Ip}");
         }
         finally
         {
@@ -336,7 +336,7 @@ public sealed class TunnelNetworkService : ITunnelNetworkService
 
         _ = connection.DisposeAsync();
         _logger.LogWarning("与节点的连接中断，正在重连");
-        _trayNotificationService.Show("组网连接中断", "与服务器的连接中断，正在持续重连，组网地址不变。");
+        Notify("组网连接中断", "与服务器的连接中断，正在持续重连，组网地址不变。");
         _ = Task.Run(() => RelinkAsync(sessionId, runToken), CancellationToken.None);
     }
 
@@ -371,7 +371,7 @@ public sealed class TunnelNetworkService : ITunnelNetworkService
                     }
 
                     _logger.LogInformation("已重新连接节点 {Node}", node.Name);
-                    _trayNotificationService.Show("组网已恢复", $"已重新连接节点 {node.Name}。");
+                    Notify("组网已恢复", $"已重新连接节点 {node.Name}。");
                     return;
                 }
                 catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -439,6 +439,17 @@ public sealed class TunnelNetworkService : ITunnelNetworkService
             {
                 return;
             }
+        }
+    }
+
+    /// <summary>
+    /// A tray notification, shown only while the user keeps notifications on.
+    /// </summary>
+    private void Notify(string title, string message)
+    {
+        if (SettingsHelper.Current.NotificationsEnabled)
+        {
+            _trayNotificationService.Show(title, message);
         }
     }
 

@@ -1,12 +1,11 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
-using DrasaVex.Helpers;
 
 namespace DrasaVex.Services.Notifications;
 
 /// <summary>
-/// 托盘气泡通知：显示在主窗口已注册的托盘图标上；设置里关闭了通知时不显示。
+/// 托盘气泡通知：显示在主窗口已注册的托盘图标上。
 /// </summary>
 public sealed partial class TrayNotificationService : ITrayNotificationService
 {
@@ -47,15 +46,10 @@ public sealed partial class TrayNotificationService : ITrayNotificationService
     }
 
     /// <summary>
-    /// A balloon on the tray icon; nothing when notifications are off or no icon is attached. Any thread.
+    /// A balloon on the tray icon; nothing while no icon is attached. Any thread.
     /// </summary>
     public void Show(string title, string message)
     {
-        if (!SettingsHelper.Current.NotificationsEnabled)
-        {
-            return;
-        }
-
         lock (_sync)
         {
             if (_messageHwnd == IntPtr.Zero)
