@@ -124,6 +124,14 @@ app.MapPost("/_stub/node/kick", async () =>
     return Results.Ok();
 });
 
+// A section of data.json can be read and replaced while the stand-in runs, so a try can show other peers or nodes.
+app.MapGet("/_stub/data/{section}", (string section) => Results.Json(data[section]));
+app.MapPut("/_stub/data/{section}", (string section, JsonNode value) =>
+{
+    data[section] = value;
+    return Results.Ok();
+});
+
 app.Lifetime.ApplicationStopping.Register(() => node.DisposeAsync().GetAwaiter().GetResult());
 app.Run();
 

@@ -81,9 +81,14 @@ public sealed class Store(JsonObject data)
 
     public JsonArray Nodes(int nodePort) => new(data["nodes"]!.AsArray().Select(n =>
     {
+        // A node listed without an address in data.json is this stand-in's own node.
         var copy = n!.DeepClone().AsObject();
-        copy["ip"] = "127.0.0.1";
-        copy["port"] = nodePort;
+        if (!copy.ContainsKey("ip"))
+        {
+            copy["ip"] = "127.0.0.1";
+            copy["port"] = nodePort;
+        }
+
         return (JsonNode)copy;
     }).ToArray());
 
