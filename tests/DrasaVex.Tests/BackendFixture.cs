@@ -105,6 +105,19 @@ public sealed class BackendFixture : IAsyncLifetime
         return name;
     }
 
+    /// <summary>
+    /// Plays the browser: asks for the authorize address and follows it to the protocol link it redirects to.
+    /// </summary>
+    public async Task<string> AuthorizeInBrowserAsync(UserService userService, string org)
+    {
+        var authorize = await userService.SsoAuthorizeAsync(new SsoAuthorizeRequest(org, "drasavex://sso/callback", "state-1"));
+        Assert.True(authorize.IsSuccess, authorize.Message);
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var consent = await browser.GetAsync(authorize.Data!.RedirectUri);
+        Assert.Equal(HttpStatusCode.Redirect, consent.StatusCode);
+        return consent.Headers.Location!.ToString();
+    }
+
     public async Task<StubNodeState> NodeStateAsync() => (await Raw.GetFromJsonAsync<StubNodeState>(BaseUrl + "_stub/node"))!;
 
     public async Task KickNodeSessionsAsync() => (await Raw.PostAsync(BaseUrl + "_stub/node/kick", null)).EnsureSuccessStatusCode();

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Http;
 using DrasaVex.Helpers;
 using DrasaVex.Models;
 using DrasaVex.Services;
@@ -27,7 +25,7 @@ public class SsoTests(BackendFixture backend)
         BackendFixture.ClearSession();
         using var services = CreateServices();
         var sso = services.GetRequiredService<SsoService>();
-        var link = await AuthorizeInBrowserAsync(services.GetRequiredService<UserService>(), "demo-team");
+        var link = await backend.AuthorizeInBrowserAsync(services.GetRequiredService<UserService>(), "demo-team");
 
         // Off Windows the window switch that follows the stored session cannot load WPF.
         await Record.ExceptionAsync(() => sso.Handle(link));
@@ -66,17 +64,4 @@ public class SsoTests(BackendFixture backend)
         services.AddSingleton<DrasaVex.Services.Notifications.ITrayNotificationService, DrasaVex.Services.Notifications.TrayNotificationService>();
         services.AddSingleton<SsoService>();
     });
-
-    /// <summary>
-    /// Plays the browser: asks for the authorize address and follows it to the protocol link it redirects to.
-    /// </summary>
-    private async Task<string> AuthorizeInBrowserAsync(UserService userService, string org)
-    {
-        var authorize = await userService.SsoAuthorizeAsync(new SsoAuthorizeRequest(org, "drasavex://sso/callback", "state-1"));
-        Assert.True(authorize.IsSuccess, authorize.Message);
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var consent = await browser.GetAsync(authorize.Data!.RedirectUri);
-        Assert.Equal(HttpStatusCode.Redirect, consent.StatusCode);
-        return consent.Headers.Location!.ToString();
-    }
 }
