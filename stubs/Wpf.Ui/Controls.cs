@@ -72,26 +72,71 @@ public enum SymbolRegular
     SignOut20
 }
 
-/// <summary>A window that takes the theme's background and text brushes.</summary>
+/// <summary>
+/// A window whose content extends into the title bar: it draws its own caption (title, minimise,
+/// maximise, close) under a WindowChrome, and takes the theme's background and text brushes (see
+/// ApplicationThemeManager.Apply).
+/// </summary>
+[TemplatePart(Name = "PART_Minimize", Type = typeof(Button))]
+[TemplatePart(Name = "PART_Maximize", Type = typeof(Button))]
+[TemplatePart(Name = "PART_Close", Type = typeof(Button))]
 public class FluentWindow : Window
 {
     static FluentWindow()
     {
         DefaultStyleKeyProperty.OverrideMetadata(typeof(FluentWindow), new FrameworkPropertyMetadata(typeof(FluentWindow)));
     }
+
+    public FluentWindow()
+    {
+        SetResourceReference(BackgroundProperty, "ApplicationBackgroundBrush");
+        SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
+        System.Windows.Shell.WindowChrome.SetWindowChrome(this, new System.Windows.Shell.WindowChrome
+        {
+            CaptionHeight = 32,
+            GlassFrameThickness = new Thickness(0),
+            ResizeBorderThickness = SystemParameters.WindowResizeBorderThickness,
+            UseAeroCaptionButtons = false
+        });
+    }
+
+    public override void OnApplyTemplate()
+    {
+        base.OnApplyTemplate();
+        if (GetTemplateChild("PART_Minimize") is Button minimize)
+        {
+            minimize.Click += (_, _) => SystemCommands.MinimizeWindow(this);
+        }
+
+        if (GetTemplateChild("PART_Maximize") is Button maximize)
+        {
+            maximize.Click += (_, _) =>
+            {
+                if (WindowState == WindowState.Maximized)
+                {
+                    SystemCommands.RestoreWindow(this);
+                }
+                else
+                {
+                    SystemCommands.MaximizeWindow(this);
+                }
+            };
+        }
+
+        if (GetTemplateChild("PART_Close") is Button close)
+        {
+            close.Click += (_, _) => SystemCommands.CloseWindow(this);
+        }
+    }
 }
 
 public class TextBox : System.Windows.Controls.TextBox
 {
     public static readonly DependencyProperty PlaceholderTextProperty = DependencyProperty.Register(
-        nameof(PlaceholderText), typeof(string), typeof(TextBox), new PropertyMetadata(string.Empty));
+        nameof(PlaceholderText), typeof(string), typeof(TextBox),
+        new PropertyMetadata(string.Empty, (box, e) => ((TextBox)box).ToolTip = e.NewValue));
 
-    static TextBox()
-    {
-        DefaultStyleKeyProperty.OverrideMetadata(typeof(TextBox), new FrameworkPropertyMetadata(typeof(TextBox)));
-    }
-
-    /// <summary>Hint shown while the box is empty.</summary>
+    /// <summary>Hint for the box, shown as its tooltip.</summary>
     public string PlaceholderText
     {
         get => (string)GetValue(PlaceholderTextProperty);
