@@ -1,6 +1,7 @@
 // Stand-in for the service DrasaVex talks to (REST API of the account, network and SSO calls, plus a
 // tunnel node). Accounts, tokens and devices live in memory; nodes, peers, notices, nav links and the
-// network layout come from data.json beside the program. Bound to 127.0.0.1.
+// network layout come from data.json beside the program. Addresses and ports come from appsettings.json
+// (127.0.0.1) or the command line (--urls, --TunnelNode:Port=N).
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -9,15 +10,11 @@ using DrasaVex.Backend;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = 1024 * 1024);
-if (string.IsNullOrEmpty(builder.Configuration["urls"]))
-{
-    builder.WebHost.UseUrls("http://127.0.0.1:5080");
-}
 
 var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!.AsObject();
 var store = new Store(data);
-var node = new TunnelNode(store, IPAddress.Parse(builder.Configuration["TunnelNode:Address"] ?? "127.0.0.1"),
-    int.Parse(builder.Configuration["TunnelNode:Port"] ?? "0"));
+var node = new TunnelNode(store, IPAddress.Parse(builder.Configuration["TunnelNode:Address"]!),
+    builder.Configuration.GetValue<int>("TunnelNode:Port"));
 await node.StartAsync();
 
 var app = builder.Build();
