@@ -112,10 +112,7 @@ public sealed class TunnelNetworkService : ITunnelNetworkService
             var (connection, node) = await ConnectAnyNodeAsync(nodes, token, network.Ip!, clusterId, cancellationToken)
                 .ConfigureAwait(false);
 
-            _prefixLength = network.Cidrs
-                .Select(cidr => CidrHelper.TryParse(cidr, out var subnet) ? subnet : (CidrHelper.IPv4Subnet?)null)
-                .FirstOrDefault(subnet => subnet is { } s && CidrHelper.TryParse(network.Ip, out var own) && CidrHelper.Contains(s, own.Network))
-                ?.PrefixLength ?? 32;
+            _prefixLength = OverlayPrefixLength(network);
             try
             {
                 _device.Open(network.Ip!, _prefixLength);
@@ -451,6 +448,26 @@ public sealed class TunnelNetworkService : ITunnelNetworkService
         {
             _trayNotificationService.Show(title, message);
         }
+    }
+
+    /// <summary>
+    /// The prefix of the overlay network that holds this device's address, so the whole overlay is
+    /// reached through the adapter; a lone address (/32) when none does.
+    /// </summary>
+    private static int OverlayPrefixLength(TunnelNetwork network)
+    {
+        if (CidrHelper.TryParse(network.Ip, out var own))
+        {
+            foreach (var cidr in network.Cidrs)
+            {
+                if (CidrHelper.TryParse(cidr, out var subnet) && CidrHelper.Contains(subnet, own.Network))
+                {
+                    return subnet.PrefixLength;
+                }
+            }
+        }
+
+        return 32;
     }
 
     /// <summary>
