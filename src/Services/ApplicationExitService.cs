@@ -49,6 +49,7 @@ public sealed class ApplicationExitService : IApplicationExitService
             return;
         }
 
+        GetMainWindow().PrepareForClose();
         Shutdown();
     }
 

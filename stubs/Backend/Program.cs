@@ -37,9 +37,12 @@ app.MapPost("/api/v1/user/signup", (JsonObject body) =>
 app.MapPost("/api/v1/tunnel/smartwan/user/login", (JsonObject body) =>
 {
     var account = store.FindAccount((string?)body["email"] ?? string.Empty);
-    if (account is null || !CryptographicOperations.FixedTimeEquals(
+    var password = (string?)body["password"];
+    // An empty password is refused as at sign-up, so an account made by team SSO (it has none)
+    // cannot be logged into by password.
+    if (account is null || string.IsNullOrWhiteSpace(password) || !CryptographicOperations.FixedTimeEquals(
             System.Text.Encoding.UTF8.GetBytes(account.PasswordHash),
-            System.Text.Encoding.UTF8.GetBytes(((string?)body["password"] ?? string.Empty).ToLowerInvariant())))
+            System.Text.Encoding.UTF8.GetBytes(password.ToLowerInvariant())))
     {
         return Fail(20002, "账号或密码错误");
     }

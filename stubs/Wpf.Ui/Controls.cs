@@ -277,7 +277,8 @@ public interface INavigationView
 
 /// <summary>
 /// A menu column beside a frame that shows the current page. Pages come from the page provider, and
-/// the view models of the page left and the page entered get their navigation calls.
+/// the view models of the page left and the page entered get their navigation calls; unloading the
+/// view leaves the page it shows.
 /// </summary>
 [TemplatePart(Name = "PART_Frame", Type = typeof(Frame))]
 public class NavigationView : Control, INavigationView
@@ -300,6 +301,7 @@ public class NavigationView : Control, INavigationView
     public NavigationView()
     {
         AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnItemClick));
+        Unloaded += (_, _) => LeaveCurrentPage();
     }
 
     public event TypedEventHandler<NavigationView, NavigatedEventArgs>? Navigated;
@@ -341,12 +343,16 @@ public class NavigationView : Control, INavigationView
         var provider = _pageProvider ?? throw new InvalidOperationException("No page provider was set.");
         var page = provider.GetPage(pageType) ?? throw new InvalidOperationException($"{pageType.Name} could not be created.");
 
-        if (_currentPage is INavigableView<object> { ViewModel: INavigationAware left })
+        LeaveCurrentPage();
+        _currentPage = page;
+        if (page is Page shown)
         {
-            _ = left.OnNavigatedFromAsync();
+            // A frame passes no inherited values to its page, so the page gets the window's text
+            // brush and font here.
+            shown.SetResourceReference(Page.ForegroundProperty, "TextFillColorPrimaryBrush");
+            shown.FontFamily = FontFamily;
         }
 
-        _currentPage = page;
         ApplyTemplate();
         if (_frame is not null)
         {
@@ -365,6 +371,14 @@ public class NavigationView : Control, INavigationView
 
         Navigated?.Invoke(this, new NavigatedEventArgs { Page = page, RoutedEvent = null });
         return true;
+    }
+
+    private void LeaveCurrentPage()
+    {
+        if (_currentPage is INavigableView<object> { ViewModel: INavigationAware left })
+        {
+            _ = left.OnNavigatedFromAsync();
+        }
     }
 
     private void OnItemClick(object sender, RoutedEventArgs e)
@@ -458,7 +472,7 @@ public class ContentDialog : ContentControl
         return await _result.Task;
     }
 
-    private void Close(ContentDialogResult result)
+    internal void Close(ContentDialogResult result)
     {
         var pending = Interlocked.Exchange(ref _result, null);
         if (pending is null)

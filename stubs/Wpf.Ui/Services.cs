@@ -46,6 +46,8 @@ public class ContentDialogService : IContentDialogService
     public async Task<ContentDialogResult> ShowAsync(ContentDialog dialog, CancellationToken cancellationToken)
     {
         var host = _host ?? throw new InvalidOperationException("The dialog host was never set.");
+        // A dialog still open is replaced, and it ends as if closed.
+        (host.Content as ContentDialog)?.Close(ContentDialogResult.None);
         host.Content = dialog;
         try
         {

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using DrasaVex.Helpers;
 using DrasaVex.Services.FileShare;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -19,6 +20,8 @@ public class FileShareTests : IDisposable
     {
         File.WriteAllText(Path.Combine(_root, "报告 <1>.txt"), "hello share");
         Directory.CreateDirectory(Path.Combine(_root, "photos"));
+        Directory.CreateDirectory(Path.Combine(_root, "C# 笔记"));
+        File.WriteAllText(Path.Combine(_root, "C# 笔记", "a.txt"), "inside");
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(_root)!, "outside-secret.txt"), "secret");
         SettingsHelper.Current.FileShareDirectory = _root;
 
@@ -31,6 +34,11 @@ public class FileShareTests : IDisposable
         Assert.Contains("photos/", listing);
         Assert.DoesNotContain("__ROWS__", listing);
         Assert.Equal("hello share", await _browser.GetStringAsync("/" + Uri.EscapeDataString("报告 <1>.txt")));
+
+        // Followed as a browser would: every segment of a listed link is escaped, '#' included.
+        var folderLink = Regex.Match(listing, "href=\"(/C[^\"]*)\"").Groups[1].Value;
+        var fileLink = Regex.Match(await _browser.GetStringAsync(folderLink), "href=\"([^\"]*a\\.txt)\"").Groups[1].Value;
+        Assert.Equal("inside", await _browser.GetStringAsync(fileLink));
 
         var climb = await _browser.GetAsync("/photos/..%2f..%2foutside-secret.txt");
         Assert.Equal(HttpStatusCode.InternalServerError, climb.StatusCode);

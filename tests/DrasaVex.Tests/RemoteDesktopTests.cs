@@ -21,7 +21,7 @@ public class RemoteDesktopTests(BackendFixture backend) : IDisposable
     });
 
     [Fact]
-    public async Task HostAdmitsAViewerWithThePinOnlyAndStopsWhenDisabled()
+    public async Task HostAdmitsAViewerWithThePinOnlyStopsWhenDisabledAndKeepsItsOwnError()
     {
         var remoteDesktop = _services.GetRequiredService<IRemoteDesktopService>();
         var states = new List<RemoteDesktopHostState>();
@@ -50,6 +50,22 @@ public class RemoteDesktopTests(BackendFixture backend) : IDisposable
 
         remoteDesktop.SetEnabled(false);
         await Until(() => remoteDesktop.State == RemoteDesktopHostState.Stopped && remoteDesktop.HostingMode is null);
+
+        // With the port taken the host reports why and exits 1; its own message is the one kept.
+        var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, RemoteDesktopService.HostPort);
+        taken.Start();
+        try
+        {
+            remoteDesktop.SetEnabled(true);
+            await Until(() => remoteDesktop.State == RemoteDesktopHostState.Faulted && remoteDesktop.HostingMode is null);
+            await Task.Delay(500);
+            Assert.Equal(RemoteDesktopHostState.Faulted, remoteDesktop.State);
+            Assert.StartsWith("无法监听 47801 端口", remoteDesktop.StateDetail);
+        }
+        finally
+        {
+            taken.Stop();
+        }
     }
 
     [Fact]

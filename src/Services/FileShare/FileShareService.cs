@@ -225,10 +225,12 @@ public sealed class FileShareService(ILogger<FileShareService> logger) : IFileSh
 
     private async Task WriteListingAsync(HttpListenerContext context, string fullPath, string webPath)
     {
+        // Links carry every segment escaped, so a folder such as "C# 笔记" is not cut at the '#'.
+        var linkPath = string.Join('/', webPath.Split('/').Select(Uri.EscapeDataString));
         List<FileShareEntry> entries;
         try
         {
-            entries = ReadEntries(fullPath, webPath);
+            entries = ReadEntries(fullPath, linkPath);
         }
         catch (Exception ex)
         {
@@ -240,7 +242,7 @@ public sealed class FileShareService(ILogger<FileShareService> logger) : IFileSh
         var parentPath = string.Empty;
         if (canGoUp)
         {
-            var trimmed = webPath.TrimEnd('/');
+            var trimmed = linkPath.TrimEnd('/');
             var slashIndex = trimmed.LastIndexOf('/');
             parentPath = slashIndex <= 0 ? "/" : trimmed[..slashIndex];
         }

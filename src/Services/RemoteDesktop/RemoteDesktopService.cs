@@ -327,7 +327,8 @@ public sealed partial class RemoteDesktopService : IRemoteDesktopService, IDispo
 
     private void OnHostExited(IHostRunner runner, int exitCode)
     {
-        if (!ReferenceEquals(runner, _runner) || _stopping)
+        // An error the host reported itself says more than its exit code, so it is kept.
+        if (!ReferenceEquals(runner, _runner) || _stopping || State == RemoteDesktopHostState.Faulted)
         {
             return;
         }

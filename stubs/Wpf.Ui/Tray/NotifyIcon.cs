@@ -12,7 +12,8 @@ namespace Wpf.Ui.Tray.Controls
 {
     /// <summary>
     /// The tray icon of the main window: a left click brings the window back, a right click opens
-    /// <see cref="Menu"/>. Nothing is added to the shell until <see cref="Register"/> is called.
+    /// <see cref="Menu"/>. Nothing is added to the shell until <see cref="Register"/> is called, and the
+    /// icon is removed when its window closes.
     /// </summary>
     public class NotifyIcon : FrameworkElement, IDisposable
     {
@@ -87,6 +88,8 @@ namespace Wpf.Ui.Tray.Controls
                 Width = 0,
                 Height = 0
             });
+            // Removed before it is added, so a second Register keeps one hook.
+            _messageWindow.RemoveHook(OnMessage);
             _messageWindow.AddHook(OnMessage);
 
             var data = ShellInterop.CreateData(_messageWindow.Handle, Id);
@@ -121,6 +124,17 @@ namespace Wpf.Ui.Tray.Controls
 
         private IntPtr OnMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
+            if (msg == ShellInterop.WM_DESTROY)
+            {
+                // The message window goes with its owner window; the shell keeps a dead icon
+                // unless it is removed here.
+                var data = ShellInterop.CreateData(hwnd, Id);
+                ShellInterop.Shell_NotifyIcon(ShellInterop.NIM_DELETE, ref data);
+                _messageWindow = null;
+                IsRegistered = false;
+                return IntPtr.Zero;
+            }
+
             if (msg != ShellInterop.CallbackMessage)
             {
                 return IntPtr.Zero;
@@ -160,7 +174,7 @@ namespace Wpf.Ui.Tray
         public const int NIM_ADD = 0, NIM_MODIFY = 1, NIM_DELETE = 2;
         public const int NIF_MESSAGE = 0x1, NIF_ICON = 0x2, NIF_TIP = 0x4, NIF_INFO = 0x10;
         public const int NIIF_INFO = 0x1;
-        public const int WM_LBUTTONUP = 0x0202, WM_RBUTTONUP = 0x0205;
+        public const int WM_DESTROY = 0x0002, WM_LBUTTONUP = 0x0202, WM_RBUTTONUP = 0x0205;
         public const int CallbackMessage = 0x0400 + 0x101;
         internal const int IDI_APPLICATION = 32512;
 
