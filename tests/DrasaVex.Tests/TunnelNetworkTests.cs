@@ -127,8 +127,8 @@ public class TunnelNetworkTests(BackendFixture backend)
         await using var stop = new StopOnDispose(tunnel);
 
         autoConnect.Start();
-        await Until(() => Task.FromResult(tunnel.IsRunning));
-        Assert.False(autoConnect.IsAutoConnecting);
+        // The attempt ends just after the tunnel reports running.
+        await Until(() => Task.FromResult(tunnel.IsRunning && !autoConnect.IsAutoConnecting));
 
         // A stop that does not come from Stop() is a drop: the service connects again.
         await tunnel.StopAsync();
