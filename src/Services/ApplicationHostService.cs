@@ -44,7 +44,9 @@ public class ApplicationHostService(IServiceProvider serviceProvider, ILogger<Ap
         // never inherits them.
         await TeamDnsNrpt.ClearLeftoverAsync(logger, cancellationToken).ConfigureAwait(false);
 
-        await HandleActivationAsync(cancellationToken).ConfigureAwait(false);
+        // The awaits above may resume on a pool thread, and windows belong to the UI thread. Queued,
+        // not waited for: the UI thread is blocked in _host.Start() until this method returns.
+        _ = System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => _ = HandleActivationAsync(cancellationToken)));
     }
 
     /// <summary>

@@ -80,7 +80,7 @@ public sealed class HttpLoggingDelegatingHandler : DelegatingHandler
     }
 
     /// <summary>
-    /// 为日志复制一份脱敏后的请求/响应正文；原消息仍发送原文。遇到非 JSON 正文时保留原样。
+    /// 为日志复制一份脱敏后的请求/响应正文；原消息仍发送原文。表单正文（a=1&amp;b=2）按字段脱敏，其他非 JSON 正文保留原样。
     /// </summary>
     private static string FormatBody(string? body)
     {
@@ -98,8 +98,9 @@ public sealed class HttpLoggingDelegatingHandler : DelegatingHandler
         }
         catch (JsonException)
         {
-            // 非 JSON 正文保留原文
-            masked = body;
+            // 表单正文按字段脱敏；其他非 JSON 正文没有 key=value 对，保留原文
+            masked = string.Join('&', body.Split('&').Select(pair =>
+                pair.Split('=', 2) is [var key, _] && SensitiveKeys.Contains(Uri.UnescapeDataString(key)) ? $"{key}=***" : pair));
         }
 
         // E.g. a 5000-character body logs its first 4000 characters plus a note of the total 5000.

@@ -41,7 +41,7 @@ public class FileShareTests : IDisposable
         Assert.Equal("inside", await _browser.GetStringAsync(fileLink));
 
         var climb = await _browser.GetAsync("/photos/..%2f..%2foutside-secret.txt");
-        Assert.Equal(HttpStatusCode.InternalServerError, climb.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, climb.StatusCode);
         Assert.Contains("请求的路径不在共享目录内", await climb.Content.ReadAsStringAsync());
 
         // Switched off elsewhere while the listener still runs: requests are refused.

@@ -1,4 +1,8 @@
+using System.Net;
+using System.Net.Http;
+using DrasaVex.Services;
 using DrasaVex.Services.Logging;
+using Microsoft.Extensions.Logging;
 using Serilog;
 using Serilog.Events;
 
@@ -57,5 +61,42 @@ public class LoggingTests
         Assert.Equal(2, store.Count);
         Assert.Contains("ip=198.18.0.2", store.GetSnapshot()[0]);
         Assert.DoesNotContain("tok-abc123", store.GetSnapshot()[1]);
+    }
+
+    [Fact]
+    public async Task HttpLogMasksSecretFieldsOfAFormBody()
+    {
+        var logger = new RecordingLogger();
+        using var client = new HttpMessageInvoker(new HttpLoggingDelegatingHandler(logger) { InnerHandler = new OkHandler() });
+        using var request = new HttpRequestMessage(HttpMethod.Post, "http://localhost/oauth/token")
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "authorization_code", ["code_verifier"] = "verifier-123", ["password"] = "hunter2"
+            })
+        };
+
+        await client.SendAsync(request, CancellationToken.None);
+
+        Assert.Contains("grant_type=authorization_code&code_verifier=***&password=***", logger.Lines[0]);
+        Assert.DoesNotContain("verifier-123", logger.Lines[0]);
+    }
+
+    private sealed class RecordingLogger : ILogger<HttpLoggingDelegatingHandler>
+    {
+        public List<string> Lines { get; } = [];
+
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+        public bool IsEnabled(LogLevel logLevel) => true;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+            => Lines.Add(formatter(state, exception));
+    }
+
+    private sealed class OkHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK));
     }
 }

@@ -24,6 +24,20 @@ public class TunnelDataPathTests
     }
 
     [Fact]
+    public void StreamProcessorSkipsACorruptHeaderAndDeliversTheNextPacket()
+    {
+        var payloads = new List<byte[]>();
+        var processor = new TunnelStreamPacketProcessor(payloads.Add, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+        var packet = TunnelPacketCodec.Encode(TunnelPacketCodec.CommandData, [1, 2, 3]);
+
+        processor.Append([0xFF, 0xFF, 0xFF, 0xFF, 9, 9, 9, 9, 9]);
+        processor.Append(packet[..5]);
+        processor.Append(packet[5..]);
+
+        Assert.Equal([new byte[] { 1, 2, 3 }], payloads);
+    }
+
+    [Fact]
     public void CryptoOpensOnlyWhatTheSameSecretSealed()
     {
         using var crypto = DrasaVexChacha20Crypto.FromSecret("shared-secret");

@@ -149,7 +149,7 @@ public sealed class FileShareService(ILogger<FileShareService> logger) : IFileSh
             catch (Exception ex)
             {
                 logger.LogWarning(ex, "文件共享接收请求失败");
-                break;
+                continue;
             }
 
             _ = Task.Run(() => HandleRequestAsync(context), CancellationToken.None);
@@ -176,7 +176,7 @@ public sealed class FileShareService(ILogger<FileShareService> logger) : IFileSh
     {
         if (!IsEnabled)
         {
-            await WriteErrorAsync(context, "访问被拒绝", "对方未开启文件共享").ConfigureAwait(false);
+            await WriteErrorAsync(context, "访问被拒绝", "对方未开启文件共享", HttpStatusCode.Forbidden).ConfigureAwait(false);
             return;
         }
 
@@ -186,7 +186,7 @@ public sealed class FileShareService(ILogger<FileShareService> logger) : IFileSh
 
         if (!TryResolve(rootFullPath, webPath, out var fullPath))
         {
-            await WriteErrorAsync(context, "访问被拒绝", "请求的路径不在共享目录内").ConfigureAwait(false);
+            await WriteErrorAsync(context, "访问被拒绝", "请求的路径不在共享目录内", HttpStatusCode.Forbidden).ConfigureAwait(false);
             return;
         }
 
@@ -202,7 +202,7 @@ public sealed class FileShareService(ILogger<FileShareService> logger) : IFileSh
             return;
         }
 
-        await WriteErrorAsync(context, "找不到文件", "共享目录 " + fullPath + " 不存在").ConfigureAwait(false);
+        await WriteErrorAsync(context, "找不到文件", "共享目录 " + fullPath + " 不存在", HttpStatusCode.NotFound).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -216,7 +216,7 @@ public sealed class FileShareService(ILogger<FileShareService> logger) : IFileSh
         var combined = Path.GetFullPath(Path.Combine(root, relative));
 
         if (!combined.Equals(root, StringComparison.OrdinalIgnoreCase) &&
-            !combined.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            !combined.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return false;
 
         fullPath = combined;
@@ -280,8 +280,9 @@ public sealed class FileShareService(ILogger<FileShareService> logger) : IFileSh
         await stream.CopyToAsync(context.Response.OutputStream).ConfigureAwait(false);
     }
 
-    private static Task WriteErrorAsync(HttpListenerContext context, string title, string message)
-        => WriteHtmlAsync(context, FileSharePageRenderer.RenderError(title, message), HttpStatusCode.InternalServerError);
+    private static Task WriteErrorAsync(HttpListenerContext context, string title, string message,
+        HttpStatusCode statusCode = HttpStatusCode.InternalServerError)
+        => WriteHtmlAsync(context, FileSharePageRenderer.RenderError(title, message), statusCode);
 
     private static async Task WriteHtmlAsync(HttpListenerContext context, string html, HttpStatusCode statusCode)
     {

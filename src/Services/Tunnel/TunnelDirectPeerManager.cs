@@ -96,6 +96,7 @@ internal sealed class TunnelDirectPeerManager
         SetReconnectContext(token, networkIp, clusterId);
 
         CancellationTokenSource managerCts;
+        List<TunnelDirectPeer> stalePeers;
         lock (_lock)
         {
             // A stale call for an older session leaves routes and the running connect loop
@@ -105,6 +106,9 @@ internal sealed class TunnelDirectPeerManager
                 return;
             }
 
+            // Peers of the earlier route set are dropped and closed; the new set connects afresh.
+            stalePeers = _directPeers.ToList();
+            _directPeers.Clear();
             _directRoutes.Clear();
             foreach (var (cidr, route) in directRoutes)
             {
@@ -117,6 +121,11 @@ internal sealed class TunnelDirectPeerManager
             _managerCts?.Dispose();
             managerCts = new CancellationTokenSource();
             _managerCts = managerCts;
+        }
+
+        foreach (var peer in stalePeers)
+        {
+            _ = peer.DisposeAsync();
         }
 
         // Fire-and-forget: the caller is not blocked by connects; failures are logged and retried
@@ -379,15 +388,17 @@ internal sealed class TunnelDirectPeerManager
     private void HandleDirectPeerDisconnected(TunnelDirectPeer peer)
     {
         // Removed first so outbound resolution stops choosing this peer before it is disposed.
+        bool wasActive;
         lock (_lock)
         {
-            _directPeers.Remove(peer);
+            wasActive = _directPeers.Remove(peer);
         }
 
         _ = peer.DisposeAsync();
 
-        // Null (session ended) and false both skip the reconnect.
-        if (_isRunning?.Invoke() != true)
+        // A peer already dropped (by a new route set or the session end) is not reconnected. Null
+        // (session ended) and false both skip the reconnect too.
+        if (!wasActive || _isRunning?.Invoke() != true)
         {
             return;
         }

@@ -57,10 +57,17 @@ internal sealed class TunnelStreamPacketProcessor
         // header.
         while (_receiveBuffer.Count >= 8)
         {
-            // A null length, as well as an incomplete frame, stops parsing here; the bytes stay
-            // buffered until more data arrives.
+            // A header that gives no length is not ours: one byte is skipped and parsing realigns on
+            // the next header. An incomplete frame stops parsing here; the bytes stay buffered until
+            // more data arrives.
             int? packetLength = TunnelPacketCodec.TryGetPacketLength(_receiveBuffer.GetRange(0, 8).ToArray());
-            if (packetLength is null || _receiveBuffer.Count < packetLength.Value)
+            if (packetLength is null)
+            {
+                _receiveBuffer.RemoveAt(0);
+                continue;
+            }
+
+            if (_receiveBuffer.Count < packetLength.Value)
             {
                 // 当前缓冲区不包含完整报文，退出循环等待更多数据
                 break;

@@ -53,6 +53,11 @@ public sealed partial class RemoteDesktopPageViewModel : ViewModel
     /// </summary>
     private bool _isSyncingScope;
 
+    /// <summary>
+    /// 错误横幅里由主机故障写入的那条文字；主机恢复后只清掉它，命令与查看者报的错误保留。
+    /// </summary>
+    private string? _hostFaultMessage;
+
     [ObservableProperty]
     private string _pin = string.Empty;
 
@@ -473,10 +478,16 @@ public sealed partial class RemoteDesktopPageViewModel : ViewModel
         HostingNoticeText = noticeText;
         IsHostingFallback = fallback;
 
-        // This runs on every poll tick and on every state event. Any message set by a command is
-        // replaced here: it is cleared unless the host is Faulted. A Faulted state with no detail
-        // still shows a generic message.
-        ErrorMessage = state == RemoteDesktopHostState.Faulted ? detail ?? "远程桌面主机启动失败，详情见日志。" : null;
+        // This runs on every poll tick and on every state event. A Faulted host shows its detail,
+        // or a generic message without one; otherwise only a fault message shown earlier is
+        // cleared, and a message set by a command or a viewer failure stays.
+        var hostFault = state == RemoteDesktopHostState.Faulted ? detail ?? "远程桌面主机启动失败，详情见日志。" : null;
+        if (hostFault is not null || ErrorMessage == _hostFaultMessage)
+        {
+            ErrorMessage = hostFault;
+        }
+
+        _hostFaultMessage = hostFault;
 
         // The toggle is written back through the guard. This keeps a service-driven change from
         // being treated as a user click and sent back to SetEnabled.

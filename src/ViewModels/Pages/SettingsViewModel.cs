@@ -164,9 +164,9 @@ public sealed partial class SettingsViewModel : ViewModel
             isUpdatingRunAtStartup = false;
 
             SetStartupLaunchError(enabled ? "注册开机启动失败，请确认具有管理员权限。" : "取消开机启动失败。");
-            // The exception text replaces the friendly message set just above, so only ex.Message
-            // stays on screen.
-            StartupLaunchErrorMessage = ex.Message;
+            // The exception text follows the friendly message set just above, so both stay on
+            // screen.
+            StartupLaunchErrorMessage += ex.Message;
         }
         finally
         {

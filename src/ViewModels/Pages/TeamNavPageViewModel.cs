@@ -30,6 +30,11 @@ public sealed partial class TeamNavPageViewModel : ViewModel
     /// </summary>
     private string _introUrl = string.Empty;
 
+    /// <summary>
+    /// 有请求在途时为真，静默刷新（IsLoading 不亮）也算。
+    /// </summary>
+    private bool _isRequesting;
+
     public TeamNavPageViewModel(UserService userService, ILogger<TeamNavPageViewModel> logger)
     {
         this.userService = userService;
@@ -79,12 +84,14 @@ public sealed partial class TeamNavPageViewModel : ViewModel
     /// </summary>
     private async Task LoadAsync()
     {
-        // Blocks overlapping loads, for example a retry while a navigation-triggered load is still
-        // running.
-        if (IsLoading)
+        // Blocks overlapping loads, for example a retry while a navigation-triggered load or a
+        // quiet refresh is still running.
+        if (_isRequesting)
         {
             return;
         }
+
+        _isRequesting = true;
 
         // 已有数据（或 team 兜底链接）时静默刷新，保留已有内容展示；无数据时才切为加载态
         bool hasResult = ShowIntro || IsEmpty || HasLinks;
@@ -128,6 +135,7 @@ public sealed partial class TeamNavPageViewModel : ViewModel
         finally
         {
             IsLoading = false;
+            _isRequesting = false;
         }
     }
 

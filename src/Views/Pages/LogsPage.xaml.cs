@@ -37,13 +37,23 @@ public partial class LogsPage : INavigableView<LogsPageViewModel>
     private void OnPageLoaded(object sender, RoutedEventArgs e)
     {
         _scrollSuppressor.Attach(this);
+        // A page loaded again after an unload takes its handlers back; removing first keeps the
+        // constructor's subscriptions from doubling on the first load.
+        ViewModel.LogsSnapshotLoaded -= OnLogsSnapshotLoaded;
+        ViewModel.LogsBatchAppended -= OnLogsBatchAppended;
+        ViewModel.LogsCleared -= OnLogsCleared;
+        ViewModel.ScrollToEndRequested -= ScrollLogTextToEnd;
+        ViewModel.LogsSnapshotLoaded += OnLogsSnapshotLoaded;
+        ViewModel.LogsBatchAppended += OnLogsBatchAppended;
+        ViewModel.LogsCleared += OnLogsCleared;
+        ViewModel.ScrollToEndRequested += ScrollLogTextToEnd;
     }
 
     private void OnPageUnloaded(object sender, RoutedEventArgs e)
     {
         _scrollSuppressor.Detach();
         // Handlers are removed on unload because the view-model can outlive the page; a later
-        // Loaded does not subscribe them again.
+        // Loaded subscribes them again.
         ViewModel.LogsSnapshotLoaded -= OnLogsSnapshotLoaded;
         ViewModel.LogsBatchAppended -= OnLogsBatchAppended;
         ViewModel.LogsCleared -= OnLogsCleared;
