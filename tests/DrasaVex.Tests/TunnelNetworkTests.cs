@@ -121,16 +121,17 @@ public class TunnelNetworkTests(BackendFixture backend)
         using (services)
         {
             var network = tunnel.Network!;
+            var token = SettingsHelper.Current.CurrentToken!.Token;
             var manager = new TunnelDirectPeerManager(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
             manager.PrepareSession(1, null!, null!, () => true, network.Ip!, 15);
             manager.SetIncomingPacketHandler((_, _) => { });
             var toSite = Ipv4(network.Ip!, "203.0.113.9", "x");
             Smux.SMuxStream? Direct() => manager.TryResolveOutbound(toSite, out var route) ? route.Stream : null;
 
-            manager.StartDirectConnections(1, network.DirectRoute, SettingsHelper.Current.CurrentToken!.Token, network.Ip, 0);
+            manager.StartDirectConnections(1, network.DirectRoute, token, network.Ip, 0);
             await Until(() => Task.FromResult(Direct() is not null));
             var first = Direct()!;
-            manager.StartDirectConnections(1, network.DirectRoute, SettingsHelper.Current.CurrentToken!.Token, network.Ip, 0);
+            manager.StartDirectConnections(1, network.DirectRoute, token, network.Ip, 0);
             await Until(() => Task.FromResult(first.IsClosed && Direct() is { } next && next != first));
             await manager.EndSessionAsync(1);
         }
