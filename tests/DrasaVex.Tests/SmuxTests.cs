@@ -37,6 +37,25 @@ public class SmuxTests
         await Assert.ThrowsAnyAsync<SocketException>(() => probe.ConnectAsync(IPAddress.Loopback, port));
     }
 
+    [Fact]
+    public async Task DisposingTheServerClosesItsActiveSessions()
+    {
+        var server = new SMuxServer(0, IPAddress.Loopback);
+        await server.StartAsync();
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var disconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        server.OnSessionConnected += _ => connected.TrySetResult();
+        server.OnSessionDisconnected += _ => disconnected.TrySetResult();
+        var client = new SMuxClient("127.0.0.1", server.BoundPort);
+        await client.ConnectAsync();
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        await server.DisposeAsync();
+        await disconnected.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(0, server.SessionCount);
+        await client.DisposeAsync();
+    }
+
     /// <summary>
     /// Gathers the chunks a stream delivers until <paramref name="length"/> bytes have arrived.
     /// </summary>
