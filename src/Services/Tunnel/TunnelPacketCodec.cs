@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.IO;
+using DrasaVex.Crypto;
 
 namespace DrasaVex.Services.Tunnel;
 
@@ -24,7 +25,7 @@ public static class TunnelPacketCodec
     /// <summary>
     /// Largest payload: a 64 KiB IP packet plus the crypto overhead.
     /// </summary>
-    public const int MaxPayloadLength = ushort.MaxValue + 28;
+    public const int MaxPayloadLength = ushort.MaxValue + DrasaVexChacha20Crypto.Overhead;
 
     /// <summary>
     /// The whole packet length the header announces, or null when the header is not one of ours (wrong

@@ -55,12 +55,12 @@ internal sealed class TunnelStreamPacketProcessor
     {
         // Eight bytes are needed before the codec can read a length; the length includes the
         // header.
-        while (_receiveBuffer.Count >= 8)
+        while (_receiveBuffer.Count >= TunnelPacketCodec.HeaderLength)
         {
             // A header that gives no length is not ours: one byte is skipped and parsing realigns on
             // the next header. An incomplete frame stops parsing here; the bytes stay buffered until
             // more data arrives.
-            int? packetLength = TunnelPacketCodec.TryGetPacketLength(_receiveBuffer.GetRange(0, 8).ToArray());
+            int? packetLength = TunnelPacketCodec.TryGetPacketLength(_receiveBuffer.GetRange(0, TunnelPacketCodec.HeaderLength).ToArray());
             if (packetLength is null)
             {
                 _receiveBuffer.RemoveAt(0);
@@ -79,7 +79,7 @@ internal sealed class TunnelStreamPacketProcessor
             _receiveBuffer.RemoveRange(0, packetLength.Value);
 
             // stream 数据面只转发数据命令（0x02）报文，其余命令报文直接忽略。
-            if (packet[5] != 2)
+            if (packet[5] != TunnelPacketCodec.CommandData)
             {
                 _logger.LogWarning("收到非数据命令报文 0x{Command:X2}，已忽略。", packet[5]);
                 continue;
