@@ -19,7 +19,7 @@ public sealed class UserService
     private const string TeamNavLinksPath = "/api/v1/tunnel/team/nav-links";
     private const string AcquireNetworkPath = "/api/v1/tunnel/smartwan/network/acquire";
     private const string RenewNetworkPath = "/api/v1/tunnel/smartwan/network/renew";
-    private const string NetworkPth = "/api/v2/tunnel/smartwan/network/";
+    private const string NetworkPath = "/api/v2/tunnel/smartwan/network/";
     private const string SsoAuthorizePath = "/api/v1/sso/authorize";
     private const string SsoTokenPath = "/api/v1/sso/token"; 
     private readonly HttpClient _httpClient;
@@ -243,7 +243,7 @@ public sealed class UserService
         ArgumentException.ThrowIfNullOrWhiteSpace(deviceId);
 
         // The device id is escaped so that characters such as & or = cannot split the query.
-        var requestPath = $"/api/v1/tunnel/smartwan/user/devices?did={Uri.EscapeDataString(deviceId)}";
+        var requestPath = $"{UserDevicesPath}?did={Uri.EscapeDataString(deviceId)}";
 
         return ExecuteApiCallAsync(
             "解绑设备",
