@@ -700,7 +700,7 @@ public sealed partial class HomePageViewModel(
     /// <summary>
     /// 探测端口：面板集成的远程桌面接收端。
     /// </summary>
-    private const int RemoteDesktopPort = 47801;
+    private const int RemoteDesktopPort = RemoteDesktopService.HostPort;
 
     /// <summary>
     /// 探测端口：面板集成的 Web 文件共享服务。
@@ -814,7 +814,7 @@ public sealed partial class HomePageViewModel(
         // Matching is a substring test in order, so "darwin" or "mac" wins before "win"; unmatched
         // values are shown trimmed with their original casing.
         var normalized = platform?.Trim().ToLowerInvariant() ?? string.Empty;
-        var mapped = normalized switch
+        return normalized switch
         {
             "" => "未知",
             var value when value.Contains("darwin") || value.Contains("mac") => "macOS",
@@ -824,8 +824,6 @@ public sealed partial class HomePageViewModel(
             var value when value.Contains("linux") => "Linux",
             _ => platform!.Trim()
         };
-
-        return mapped;
     }
 
     private static string FormatRelativeTimestamp(long unixSeconds)
