@@ -67,7 +67,7 @@ public partial class App
             services.AddNavigationViewPageProvider();
 
             // Services
-            services.Configure<ApiOptions>(context.Configuration.GetSection("Api"));
+            services.Configure<ApiOptions>(context.Configuration.GetSection(ApiOptions.SectionName));
             // Starts with _host.Start() in OnStartup, so it only runs in the instance that won the
             // single-instance lock.
             services.AddHostedService<ApplicationHostService>();
@@ -217,7 +217,7 @@ public partial class App
         System.Windows.Window? fallbackWindow = Current.MainWindow;
         if (fallbackWindow is not null && !fallbackWindow.IsVisible)
         {
-            Current.MainWindow!.Show();
+            fallbackWindow.Show();
         }
 
         fallbackWindow?.Activate();
